@@ -198,9 +198,9 @@ internal static class Maj
 /// <summary>Fenetre de mise a jour, dans le ton du lanceur.</summary>
 internal class FenetreMaj : Form
 {
-    private static readonly Color Fond = Color.FromArgb(20, 10, 12);
-    private static readonly Color Doux = Color.FromArgb(170, 142, 146);
-    private static readonly Color Accent = Color.FromArgb(240, 84, 92);
+    internal static readonly Color Fond = Color.FromArgb(20, 10, 12);
+    internal static readonly Color Doux = Color.FromArgb(170, 142, 146);
+    internal static readonly Color Accent = Color.FromArgb(240, 84, 92);
     private readonly Maj.Info info;
     private BoutonRond go;
     private BarreFine barre;
