@@ -500,7 +500,7 @@ static class Installer
         File.Copy(Path.Combine(zblibs, "zbNative.dll"), Path.Combine(ZbDir, "zbNative.dll"), true);
         File.Copy(Path.Combine(zblibs, "ZombieBuddy.jar"), Path.Combine(ZbDir, "ZombieBuddy.jar"), true);
         // Dossier trouvé au moment de l'installation : le lancement n'a pas à le deviner plus tard.
-        File.WriteAllText(Path.Combine(Work, "jeu-steam.txt"), pzDir, new UTF8Encoding(false));
+        File.WriteAllText(Path.Combine(Work, "jeu-steam.txt"), Path.GetFullPath(pzDir), new UTF8Encoding(false));
         log("ZombieBuddy prêt. Le jeu Steam n'est pas modifié.");
 
         // Serveur ajouté à la liste du jeu : inscrit dans la base de données du jeu (ServerListSteam.db).
