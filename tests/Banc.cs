@@ -59,13 +59,13 @@ static class Banc
 
     public static string Lire(string travail, string fichier) { return File.ReadAllText(Path.Combine(travail, fichier)); }
 
-    /// <summary>Le programme, par la commande de demarrage (stubs/demarrer.sh) ou, sans elle, par mono.</summary>
+    /// <summary>Le programme, depuis la racine du projet, par la commande de demarrage (stubs/demarrer.sh) ou, sans elle, par mono.</summary>
     public static int Demarrer(params string[] args) { return Executer(Path.Combine(Stubs, "demarrer.sh"), args); }
     public static int Mono(params string[] args) { return Executer("mono", new[] { Exe }.Concat(args).ToArray()); }
 
     public static int Executer(string programme, params string[] args)
     {
-        var psi = new ProcessStartInfo(programme, string.Join(" ", args)) { UseShellExecute = false, RedirectStandardOutput = true };
+        var psi = new ProcessStartInfo(programme, string.Join(" ", args)) { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = Racine };
         using (Process p = Process.Start(psi))
         {
             p.StandardOutput.ReadToEnd();

@@ -17,7 +17,8 @@ public class ModesTests
 
         File.WriteAllText(Path.Combine(mods, "default.txt"),
             "VERSION = 1,\r\n\r\nmods\r\n{\r\n    mod = AjouteALaMain,\r\n    mod = ProjectViewpoint,\r\n}\r\n\r\nmaps\r\n{\r\n    map = Muldraugh, KY,\r\n}\r\n");
-        Assert.Equal(0, Banc.Demarrer("--auto", "complet", "--ignore-abonnes", "--pz", Banc.Jeu, "--zomboid", donnees));
+        // Le dossier du jeu donne comme dans l'exemple du README, relatif.
+        Assert.Equal(0, Banc.Demarrer("--auto", "complet", "--ignore-abonnes", "--pz", "stubs/steam/steamapps/common/ProjectZomboid", "--zomboid", donnees));
         string def = File.ReadAllText(Path.Combine(mods, "default.txt"));
         Assert.StartsWith("VERSION = 1,\r\n\r\nmods\r\n{\r\n    mod = ZombieBuddy,\r\n    mod = ProjectViewpoint,\r\n", def);
         Assert.EndsWith("    mod = ViewpointTactical,\r\n    mod = AjouteALaMain,\r\n}\r\n\r\n\r\nmaps\r\n{\r\n    map = Muldraugh, KY,\r\n}\r\n", def);
