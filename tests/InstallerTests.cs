@@ -35,18 +35,13 @@ public class InstallerTests
         string travail = Banc.NouveauTravail();
         Directory.CreateDirectory(Path.Combine(travail, "steamcmd"));
         File.WriteAllText(Path.Combine(travail, "steamcmd/steamcmd.exe"), "");
+        string contenu = Path.Combine(travail, "dl/steamapps/workshop/content/108600");
+        Directory.CreateDirectory(contenu);
         foreach (string id in Installer.IdsPour(false))
-            Copier(Path.Combine(Banc.Stubs, "workshop", id), Path.Combine(travail, "dl/steamapps/workshop/content/108600", id));
+            Assert.Equal(0, Banc.Executer("cp", "-R", Path.Combine(Banc.Stubs, "workshop", id), contenu));
         string donnees = Path.Combine(travail, "Zomboid");
         Directory.CreateDirectory(Path.Combine(donnees, "db"));
         return donnees;
-    }
-
-    static void Copier(string source, string cible)
-    {
-        Directory.CreateDirectory(cible);
-        foreach (string f in Directory.GetFiles(source)) File.Copy(f, Path.Combine(cible, Path.GetFileName(f)));
-        foreach (string d in Directory.GetDirectories(source)) Copier(d, Path.Combine(cible, Path.GetFileName(d)));
     }
 
     static List<string> Run(string donnees)
