@@ -436,6 +436,8 @@ static class Installer
             {
                 using (Process p = Process.Start(psi))
                 {
+                    // The error stream is drained in the background so a full pipe cannot block SteamCMD.
+                    p.BeginErrorReadLine();
                     string line;
                     // Stdout is read to the end before waiting, otherwise a full pipe buffer would
                     // block SteamCMD.
@@ -521,6 +523,12 @@ static class Installer
                 // Files over 40960 bytes are taken to hold the user's own entries and are left
                 // alone.
                 enRegle = brut.Length <= 40960;
+                // Under that size, a table page (type 13) past sqlite_master (page 1) that holds
+                // a row shows servers or accounts the user already saved.
+                int page = brut.Length > 17 ? brut[16] << 8 | brut[17] : 0;
+                if (page == 1) page = 65536;
+                for (int o = page; page >= 512 && o + 4 < brut.Length; o += page)
+                    if (brut[o] == 13 && (brut[o + 3] << 8 | brut[o + 4]) > 0) enRegle = false;
             }
             if (!dejaServeur && enRegle)
             {

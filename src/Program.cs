@@ -52,6 +52,7 @@ static class Program
             Fenetre.SansMaj = true;      // captures d'ecran : pas de verification de mise a jour
             var w = new Fenetre();
             int i = Array.IndexOf(args, "--capture");
+            if (i + 1 >= args.Length) { File.AppendAllText(Fenetre.LogFile, "ERREUR : --capture sans nom de fichier\r\n"); return 1; }
             w.CapturerEcran(args[i + 1], Array.IndexOf(args, "--options") >= 0, Array.IndexOf(args, "--details") >= 0,
                 Array.IndexOf(args, "--occupe") >= 0 ? "occupe" : "");
             return 0;

@@ -66,7 +66,7 @@ public class InstallerTests
     }
 
     [Fact]
-    public void RunLaisseUneListeTropGrandeOuQuiNommeDejaLeServeur()
+    public void RunLaisseUneListeRemplieOuQuiNommeDejaLeServeur()
     {
         string donnees = PreparerRun();
         string liste = Path.Combine(donnees, "db/ServerListSteam.db");
@@ -74,6 +74,13 @@ public class InstallerTests
         File.WriteAllBytes(liste, grande);
         Assert.Contains("La liste de serveurs du jeu contient déjà des données : le serveur n'a pas été ajouté automatiquement.", Run(donnees));
         Assert.Equal(grande, File.ReadAllBytes(liste));
+
+        // Une petite liste qui tient deja un favori de l'utilisateur, sur une autre adresse.
+        byte[] favori = File.ReadAllBytes(Path.Combine(Banc.Racine, "src/ServerListSteam.db"));
+        Encoding.ASCII.GetBytes("198.51.100.9").CopyTo(favori, Encoding.ASCII.GetString(favori).IndexOf(Config.Host));
+        File.WriteAllBytes(liste, favori);
+        Assert.Contains("La liste de serveurs du jeu contient déjà des données : le serveur n'a pas été ajouté automatiquement.", Run(donnees));
+        Assert.Equal(favori, File.ReadAllBytes(liste));
 
         byte[] deja = Encoding.ASCII.GetBytes("liste " + Config.Host + " " + Config.Pass);
         File.WriteAllBytes(liste, deja);
