@@ -519,7 +519,7 @@ static class Installer
                 string contenu = System.Text.Encoding.ASCII.GetString(brut);
                 // Matches only when both the host and the password text appear as plain ASCII in
                 // the database bytes.
-                dejaServeur = contenu.Contains("203.0.113.10") && contenu.Contains("SERVER_PASSWORD_PLACEHOLDER");
+                dejaServeur = contenu.Contains(Config.Host) && contenu.Contains(Config.Pass);
                 // Files over 40960 bytes are taken to hold the user's own entries and are left
                 // alone.
                 enRegle = brut.Length <= 40960;
