@@ -129,7 +129,7 @@ static class Installer
         string cp = "./;projectzomboid.jar";
         try
         {
-            string json = System.IO.File.ReadAllText(Path.Combine(dir, "ProjectZomboid64.json"));
+            string json = File.ReadAllText(Path.Combine(dir, "ProjectZomboid64.json"));
             // Lazy match up to the first ']' ends early if a vmArgs value itself contains ']'.
             Match vm = Regex.Match(json, "\"vmArgs\"\\s*:\\s*\\[(.*?)\\]", RegexOptions.Singleline);
             if (vm.Success)
@@ -203,7 +203,7 @@ static class Installer
         // cmd /c strips the outer pair of quotes, hence the doubled quote at each end around the
         // whole command.
         string args = "/c \"\"" + javaCli + "\" " + partie + " 2>\"" + sorties + "\"\"";
-        return System.Diagnostics.Process.Start(new ProcessStartInfo("cmd.exe", args)
+        return Process.Start(new ProcessStartInfo("cmd.exe", args)
         {
             WorkingDirectory = dir,
             UseShellExecute = false,
@@ -516,7 +516,7 @@ static class Installer
             if (File.Exists(serveurs))
             {
                 byte[] brut = File.ReadAllBytes(serveurs);
-                string contenu = System.Text.Encoding.ASCII.GetString(brut);
+                string contenu = Encoding.ASCII.GetString(brut);
                 // Matches only when both the host and the password text appear as plain ASCII in
                 // the database bytes.
                 dejaServeur = contenu.Contains(Config.Host) && contenu.Contains(Config.Pass);
@@ -532,7 +532,7 @@ static class Installer
             }
             if (!dejaServeur && enRegle)
             {
-                using (System.IO.Stream t = Assembly.GetExecutingAssembly().GetManifestResourceStream("ServerListSteam.db"))
+                using (Stream t = Assembly.GetExecutingAssembly().GetManifestResourceStream("ServerListSteam.db"))
                 using (FileStream f = File.Create(serveurs))
                     t.CopyTo(f);
                 // Leftover SQLite journal and WAL files belong to the old database and would be

@@ -155,7 +155,7 @@ internal static class Maj
         // The hash is read back from disk after the write stream is closed. BitConverter gives
         // "AB-CD", which becomes "abcd" to match the manifest form.
         using (var flux = File.OpenRead(cible))
-            reel = BitConverter.ToString(System.Security.Cryptography.SHA256.Create().ComputeHash(flux))
+            reel = BitConverter.ToString(SHA256.Create().ComputeHash(flux))
                 .Replace("-", "").ToLowerInvariant();
         if (reel != info.Sha256)
         {
